@@ -1,0 +1,707 @@
+namespace msclr.interop
+{
+    internal class context_node_base
+    {
+        public context_node_base()
+        {
+        }
+
+        /// <summary>
+        /// This is a static flag shared by every node type.
+        /// </summary>
+        public static bool _Needs_Context = true;
+    }
+
+    internal class marshal_context
+        : System.IDisposable
+    {
+        internal readonly System.Collections.Generic.LinkedList<object> _clean_up_list = new System.Collections.Generic.LinkedList<object>();
+        public marshal_context()
+        {
+        }
+
+        /// <summary>
+        /// Every item in the list that implements IDisposable is disposed, and all other items are
+        /// skipped. An empty list does nothing, and the list is not cleared afterward.
+        /// </summary>
+        private void CleanUp()
+        {
+            System.IDisposable disposable;
+            System.Collections.Generic.LinkedList<object>.Enumerator enumerator;
+            enumerator = _clean_up_list.GetEnumerator();
+            if (enumerator.MoveNext())
+            {
+                do
+                {
+                    disposable = enumerator.Current as System.IDisposable;
+                    if (disposable != null)
+                    {
+                        disposable.Dispose();
+                    }
+                }
+                while (enumerator.MoveNext());
+            }
+        }
+
+        protected virtual void Dispose([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool A_0)
+        {
+            if (A_0)
+            {
+                CleanUp();
+            }
+
+            return;
+        }
+
+        public void Dispose()
+        {
+            Dispose(true);
+            System.GC.SuppressFinalize(this);
+        }
+    }
+
+    internal class NativeHandleHolder
+        : context_node_base, System.IDisposable
+    {
+        private unsafe sbyte* _ptr;
+        private unsafe void Release()
+        {
+            Module1.uh((void*)_ptr);
+        }
+
+        private unsafe void ReleaseOnFinalize()
+        {
+            Module1.uh((void*)_ptr);
+        }
+
+        /// <summary>
+        /// The explicit path and the finalizer path both end in uh on the same pointer.
+        /// </summary>
+        [System.Runtime.ExceptionServices.HandleProcessCorruptedStateExceptions]
+        protected virtual unsafe void Dispose([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool A_0)
+        {
+            if (A_0)
+            {
+                Module1.uh((void*)_ptr);
+            }
+            else
+            {
+                ReleaseOnFinalize();
+            }
+
+            return;
+        }
+
+        public void Dispose()
+        {
+            Dispose(true);
+            System.GC.SuppressFinalize(this);
+        }
+    }
+
+    internal class UnicodeStringPointer
+        : context_node_base, System.IDisposable
+    {
+        private nint ip;
+        public unsafe UnicodeStringPointer(char** _to_object, string _from_object)
+        {
+            nint pointer;
+            // This allocates a null-terminated UTF-16 copy on the unmanaged heap and writes its
+            // address into the caller's slot. The memory belongs to this object until it is
+            // disposed. A null string gives a zero pointer.
+            pointer = System.Runtime.InteropServices.Marshal.StringToHGlobalUni(_from_object);
+            ip = pointer;
+            *_to_object = (char*)ip;
+        }
+
+        private void FreeOnFinalize()
+        {
+            FreeString();
+        }
+
+        private void FreeString()
+        {
+            // A zero pointer is skipped. Because ip is not reset after freeing, calling FreeString
+            // a second time would pass the same pointer to FreeHGlobal again.
+            if (ip != System.IntPtr.Zero)
+            {
+                System.Runtime.InteropServices.Marshal.FreeHGlobal(ip);
+            }
+        }
+
+        [System.Runtime.ExceptionServices.HandleProcessCorruptedStateExceptions]
+        protected virtual void Dispose([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool A_0)
+        {
+            if (A_0)
+            {
+                FreeString();
+            }
+            else
+            {
+                FreeString();
+            }
+
+            return;
+        }
+
+        public void Dispose()
+        {
+            Dispose(true);
+            System.GC.SuppressFinalize(this);
+        }
+    }
+}
+namespace BncsInfodriverLibrary
+{
+    public enum eDriverState
+        : int
+    {
+        /// <summary>
+        /// Numbering starts at 1. The cast into cc.driverState in setDriverState depends on these
+        /// values matching.
+        /// </summary>
+        ok = (int)1,
+        fail = (int)2,
+    }
+
+    public enum eIpcType
+        : int
+    {
+        /// <summary>
+        /// connect(uint) defaults to evledex, not none.
+        /// </summary>
+        none = (int)0,
+        wm = (int)1,
+        evledex = (int)2,
+    }
+
+    public enum eRedundancyMode
+        : int
+    {
+        /// <summary>
+        /// These values start at 1.
+        /// </summary>
+        singleControllerCapable = (int)1,
+        multipleControllerCapable = (int)2,
+    }
+
+    public enum eRedundancyState
+        : int
+    {
+        unknown = (int)0,
+        rx = (int)1,
+        tx = (int)2,
+    }
+
+    public partial class BncsInfodriver
+        : System.IDisposable
+    {
+        /// <summary>
+        /// Public handler signatures carry managed strings. The Unmanaged variants below carry raw
+        /// pointers that are converted in the Received methods.
+        /// </summary>
+        public delegate void ClientMessageDelegate(uint ws, uint device, string message, string handle, string reference);
+
+        public delegate void ClientMessageDelegateUnmanaged(uint ws, uint device, nint message, nint handle, nint reference);
+
+        public delegate void ConnectedDelegate(uint device);
+
+        public delegate void DisconnectedDelegate(uint device);
+
+        public delegate void RedundancyStateDelegate(uint device, eRedundancyState state);
+
+        public delegate void RedundancyStateDelegateUnmanaged(uint device, cc.redundancyState state);
+
+        public delegate void SlotRequestDelegate(uint device, uint index, string value);
+
+        public delegate void SlotRequestDelegateUnmanaged(uint device, uint index, nint value);
+
+        private unsafe ccInfodriver* bncsInfodriverPointer;
+        private unsafe unmanagedCallbacks* callbacks;
+        private System.Runtime.InteropServices.GCHandle connectedDelegate;
+        private System.Runtime.InteropServices.GCHandle disconnectedDelegate;
+        private System.Runtime.InteropServices.GCHandle slotRequestDelegate;
+        private System.Runtime.InteropServices.GCHandle clientMessageDelegate;
+        private System.Runtime.InteropServices.GCHandle redundancyStateDelegate;
+        private ConnectedDelegate connectedHandlers;
+        private DisconnectedDelegate disconnectedHandlers;
+        private SlotRequestDelegate slotRequestHandlers;
+        private ClientMessageDelegate clientMessageHandlers;
+        private RedundancyStateDelegate redundancyStateHandlers;
+        private void ConnectedReceived(uint device)
+        {
+            ConnectedDelegate handler;
+            // Reading the field into a local first means a remove on another thread between the
+            // null check and the call cannot cause a null invocation.
+            handler = connectedHandlers;
+            if (handler != null)
+            {
+                handler(device);
+            }
+        }
+
+        private void DisconnectedReceived(uint device)
+        {
+            DisconnectedDelegate handler;
+            handler = disconnectedHandlers;
+            if (handler != null)
+            {
+                handler(device);
+            }
+        }
+
+        private void SlotRequestReceived(uint device, uint slot, nint value)
+        {
+            SlotRequestDelegate handler;
+            string text;
+            // The native string is copied into a managed string before any handler runs, so the
+            // value survives after the native buffer is reused. A zero pointer gives null for
+            // text.
+            text = System.Runtime.InteropServices.Marshal.PtrToStringAnsi(value);
+            handler = slotRequestHandlers;
+            if (handler != null)
+            {
+                handler(device, slot, text);
+            }
+        }
+
+        private void ClientMessageReceived(uint device, uint slot, nint message, nint handle, nint reference)
+        {
+            ClientMessageDelegate handler;
+            string handleText;
+            string referenceText;
+            // All three native strings are converted up front. Any pointer that is zero becomes a
+            // null string, and handlers must accept that.
+            string messageText = System.Runtime.InteropServices.Marshal.PtrToStringAnsi(message);
+            handleText = System.Runtime.InteropServices.Marshal.PtrToStringAnsi(handle);
+            referenceText = System.Runtime.InteropServices.Marshal.PtrToStringAnsi(reference);
+            handler = clientMessageHandlers;
+            if (handler != null)
+            {
+                handler(device, slot, messageText, handleText, referenceText);
+            }
+        }
+
+        private void RedundancyStateReceived(uint device, cc.redundancyState state)
+        {
+            RedundancyStateDelegate handler;
+            handler = redundancyStateHandlers;
+            if (handler != null)
+            {
+                // The cast keeps the numeric value unchanged, so eRedundancyState must keep 0, 1
+                // and 2 in line with the native values.
+                handler(device, (eRedundancyState)state);
+            }
+        }
+
+        public event ConnectedDelegate ConnectedEvent
+        {
+            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
+            add
+            {
+                // The add and remove accessors are Synchronized, so they lock on this instance.
+                // Raising reads the field without that lock, taking a snapshot.
+                connectedHandlers = (ConnectedDelegate)(object)System.Delegate.Combine((System.Delegate)connectedHandlers, (System.Delegate)value);
+            }
+
+            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
+            remove
+            {
+                connectedHandlers = (ConnectedDelegate)(object)System.Delegate.Remove((System.Delegate)connectedHandlers, (System.Delegate)value);
+            }
+        }
+
+        [System.Runtime.CompilerServices.SpecialName]
+        protected void raise_ConnectedEvent(uint value0)
+        {
+            ConnectedDelegate handler;
+            handler = connectedHandlers;
+            if (handler != null)
+            {
+                handler(value0);
+            }
+        }
+
+        public event DisconnectedDelegate DisconnectedEvent
+        {
+            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
+            add
+            {
+                disconnectedHandlers = (DisconnectedDelegate)(object)System.Delegate.Combine((System.Delegate)disconnectedHandlers, (System.Delegate)value);
+            }
+
+            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
+            remove
+            {
+                disconnectedHandlers = (DisconnectedDelegate)(object)System.Delegate.Remove((System.Delegate)disconnectedHandlers, (System.Delegate)value);
+            }
+        }
+
+        [System.Runtime.CompilerServices.SpecialName]
+        protected void raise_DisconnectedEvent(uint value0)
+        {
+            DisconnectedDelegate handler;
+            handler = disconnectedHandlers;
+            if (handler != null)
+            {
+                handler(value0);
+            }
+        }
+
+        public event SlotRequestDelegate SlotRequestEvent
+        {
+            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
+            add
+            {
+                slotRequestHandlers = (SlotRequestDelegate)(object)System.Delegate.Combine((System.Delegate)slotRequestHandlers, (System.Delegate)value);
+            }
+
+            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
+            remove
+            {
+                slotRequestHandlers = (SlotRequestDelegate)(object)System.Delegate.Remove((System.Delegate)slotRequestHandlers, (System.Delegate)value);
+            }
+        }
+
+        [System.Runtime.CompilerServices.SpecialName]
+        protected void raise_SlotRequestEvent(uint value0, uint value1, string value2)
+        {
+            SlotRequestDelegate handler;
+            handler = slotRequestHandlers;
+            if (handler != null)
+            {
+                handler(value0, value1, value2);
+            }
+        }
+
+        public event ClientMessageDelegate ClientMessageEvent
+        {
+            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
+            add
+            {
+                clientMessageHandlers = (ClientMessageDelegate)(object)System.Delegate.Combine((System.Delegate)clientMessageHandlers, (System.Delegate)value);
+            }
+
+            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
+            remove
+            {
+                clientMessageHandlers = (ClientMessageDelegate)(object)System.Delegate.Remove((System.Delegate)clientMessageHandlers, (System.Delegate)value);
+            }
+        }
+
+        [System.Runtime.CompilerServices.SpecialName]
+        protected void raise_ClientMessageEvent(uint value0, uint value1, string value2, string value3, string value4)
+        {
+            ClientMessageDelegate handler;
+            handler = clientMessageHandlers;
+            if (handler != null)
+            {
+                handler(value0, value1, value2, value3, value4);
+            }
+        }
+
+        public event RedundancyStateDelegate RedundancyStateEvent
+        {
+            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
+            add
+            {
+                redundancyStateHandlers = (RedundancyStateDelegate)(object)System.Delegate.Combine((System.Delegate)redundancyStateHandlers, (System.Delegate)value);
+            }
+
+            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
+            remove
+            {
+                redundancyStateHandlers = (RedundancyStateDelegate)(object)System.Delegate.Remove((System.Delegate)redundancyStateHandlers, (System.Delegate)value);
+            }
+        }
+
+        [System.Runtime.CompilerServices.SpecialName]
+        protected void raise_RedundancyStateEvent(uint value0, eRedundancyState value1)
+        {
+            RedundancyStateDelegate handler;
+            handler = redundancyStateHandlers;
+            if (handler != null)
+            {
+                handler(value0, value1);
+            }
+        }
+
+        public unsafe int version()
+        {
+            return Module1.ua(bncsInfodriverPointer);
+        }
+
+        [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
+        public unsafe bool connect(uint device, eIpcType ipc, int ipcOptions)
+        {
+            // The device number is cast from uint to int, so values above int.MaxValue reach
+            // native code as negative numbers. For example, 0x80000000 arrives as -2147483648.
+            return Module1.tz(bncsInfodriverPointer, (int)device, (cc.ipcType)ipc, ipcOptions);
+        }
+
+        [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
+        public unsafe bool connect(uint device, eIpcType ipc)
+        {
+            // This overload passes 0 for ipcOptions.
+            return Module1.tz(bncsInfodriverPointer, (int)device, (cc.ipcType)(int)ipc, 0);
+        }
+
+        [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
+        public unsafe bool connect(uint device)
+        {
+            // This overload uses evledex IPC with 0 for ipcOptions.
+            return Module1.tz(bncsInfodriverPointer, (int)device, (cc.ipcType)(int)eIpcType.evledex, 0);
+        }
+
+        [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
+        public unsafe bool disconnect()
+        {
+            return Module1.ty(bncsInfodriverPointer);
+        }
+
+        [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
+        public unsafe bool isConnected()
+        {
+            return Module1.tw(bncsInfodriverPointer);
+        }
+
+        [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
+        public unsafe bool sendSlotRange(uint start, uint end)
+        {
+            // Both start and end are cast to int, so uint values above int.MaxValue wrap to
+            // negative numbers.
+            return Module1.ts(bncsInfodriverPointer, (int)start, (int)end);
+        }
+
+        public unsafe void setRedundancyState(eRedundancyState state, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool force)
+        {
+            Module1.tp(bncsInfodriverPointer, (cc.redundancyState)(int)state, force);
+        }
+
+        public unsafe void setDriverState(eDriverState state, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool doNow, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool force)
+        {
+            Module1.to(bncsInfodriverPointer, (cc.driverState)(int)state, doNow, force);
+        }
+
+        public unsafe eRedundancyState redundancyState()
+        {
+            // The native value is cast straight to eRedundancyState, so any value outside 0 to 2
+            // comes through as an undefined enum member.
+            return (eRedundancyState)(int)Module1.tn(bncsInfodriverPointer);
+        }
+
+        public unsafe int setRedundancyMaster(uint device)
+        {
+            return Module1.tl(bncsInfodriverPointer, (int)device);
+        }
+
+        public unsafe void setCloseHostOnExit([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool close)
+        {
+            Module1.tk(bncsInfodriverPointer, close);
+        }
+
+        public unsafe void resetCounters()
+        {
+            Module1.ti(bncsInfodriverPointer);
+        }
+
+        public unsafe void sendBufferedRevertives()
+        {
+            Module1.th(bncsInfodriverPointer);
+        }
+
+        public unsafe uint maxDevices()
+        {
+            return Module1.tg(bncsInfodriverPointer);
+        }
+
+        public unsafe uint maxSources()
+        {
+            return Module1.tf(bncsInfodriverPointer);
+        }
+
+        public unsafe uint maxIndexes()
+        {
+            return Module1.te(bncsInfodriverPointer);
+        }
+
+        public unsafe uint maxDatabases()
+        {
+            return Module1.td(bncsInfodriverPointer);
+        }
+
+        /// <summary>
+        /// Native teardown through ut runs only on an explicit Dispose. Because no finalizer is
+        /// shown, an instance that is never disposed does not run ut from here.
+        /// </summary>
+        protected virtual void Dispose([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool A_0)
+        {
+            if (A_0)
+            {
+                ut();
+            }
+
+            return;
+        }
+
+        public void Dispose()
+        {
+            Dispose(true);
+            System.GC.SuppressFinalize(this);
+        }
+    }
+}
+namespace std
+{
+    [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential, Size = 24)]
+    [System.Runtime.CompilerServices.UnsafeValueType]
+    [System.Runtime.CompilerServices.NativeCppClass]
+    internal struct NativeVector
+    {
+        [System.Runtime.CompilerServices.SpecialName()]
+        public static unsafe void CopyConstruct(NativeVector* _dest, NativeVector* _source)
+        {
+            *(int*)((nint)_dest + 16) = 0;
+            *(int*)((nint)_dest + 20) = 0;
+            Module1.ox(_dest, false, 0u);
+            // The count uint.MaxValue asks ov to copy from offset 0 to the end of the source, not
+            // a fixed number of elements.
+            Module1.ov(_dest, _source, 0u, uint.MaxValue);
+        }
+
+        [System.Runtime.CompilerServices.SpecialName()]
+        public static unsafe void Destruct(NativeVector* _this)
+        {
+            // Destruct passes true to ox where CopyConstruct passes false, so the flag selects
+            // release on teardown versus setup on construction.
+            Module1.ox(_this, true, 0u);
+        }
+    }
+}
+namespace b
+{
+    internal class ModuleUninitializer
+        : System.Collections.Stack
+    {
+        private static object @lock;
+        internal static ModuleUninitializer _ModuleUninitializer;
+        [System.Security.SecuritySafeCritical]
+        internal void AddHandler(System.EventHandler handler)
+        {
+            bool lockTaken;
+            lockTaken = false;
+            {
+                System.Runtime.CompilerServices.RuntimeHelpers.PrepareConstrainedRegions();
+                try
+                {
+                    System.Runtime.CompilerServices.RuntimeHelpers.PrepareConstrainedRegions();
+                    // Monitor.Enter with the lockTaken flag ensures the finally block releases the
+                    // lock only if it was actually acquired.
+                    System.Threading.Monitor.Enter(@lock, ref lockTaken);
+                    // The handler is prepared here, while registration is normal, so it can later
+                    // run inside a constrained region during unload without needing JIT work at
+                    // that point.
+                    System.Runtime.CompilerServices.RuntimeHelpers.PrepareDelegate(handler);
+                    this.Push(handler);
+                }
+                finally
+                {
+                    if (lockTaken)
+                    {
+                        System.Threading.Monitor.Exit(@lock);
+                    }
+                }
+            }
+
+            return;
+        }
+
+        [System.Security.SecurityCritical]
+        static ModuleUninitializer()
+        {
+            @lock = new object();
+            _ModuleUninitializer = new ModuleUninitializer();
+        }
+
+        [System.Security.SecuritySafeCritical]
+        private ModuleUninitializer()
+        {
+            System.EventHandler handler;
+            handler = new System.EventHandler(SingletonDomainUnload);
+            // The same handler is hooked to both DomainUnload and ProcessExit, so registered
+            // cleanup runs whether the AppDomain unloads or the process exits. If both events
+            // fire, each handler can run twice.
+            System.AppDomain.CurrentDomain.DomainUnload += handler;
+            System.AppDomain.CurrentDomain.ProcessExit += handler;
+        }
+
+        [System.Runtime.ConstrainedExecution.PrePrepareMethod]
+        [System.Security.SecurityCritical]
+        private void SingletonDomainUnload(object source, System.EventArgs arguments)
+        {
+            System.Collections.IEnumerator enumerator;
+            System.IDisposable disposable;
+            bool lockTaken;
+            lockTaken = false;
+            {
+                System.Runtime.CompilerServices.RuntimeHelpers.PrepareConstrainedRegions();
+                try
+                {
+                    System.Runtime.CompilerServices.RuntimeHelpers.PrepareConstrainedRegions();
+                    System.Threading.Monitor.Enter(@lock, ref lockTaken);
+                    enumerator = this.GetEnumerator();
+                    try
+                    {
+                        // Handlers run newest first, because a Stack enumerates from the most
+                        // recently pushed item. Every handler runs while the lock is held, so a
+                        // handler that calls AddHandler on another thread would wait until the
+                        // loop ends.
+                        while (enumerator.MoveNext())
+                        {
+                            ((System.EventHandler)enumerator.Current).Invoke(source, arguments);
+                        }
+
+                    }
+                    finally
+                    {
+                        disposable = enumerator as System.IDisposable;
+                        if (disposable != null)
+                        {
+                            disposable.Dispose();
+                        }
+
+                    }
+
+                }
+                finally
+                {
+                    if (lockTaken)
+                    {
+                        System.Threading.Monitor.Exit(@lock);
+                    }
+                }
+            }
+
+            return;
+        }
+    }
+
+    /// <summary>
+    /// The exception is serializable, and the protected constructor lets it be rebuilt across an
+    /// AppDomain boundary.
+    /// </summary>
+    [System.Serializable]
+    internal class OpenMPWithMultipleAppdomainsException
+        : System.Exception
+    {
+        protected OpenMPWithMultipleAppdomainsException(System.Runtime.Serialization.SerializationInfo info, System.Runtime.Serialization.StreamingContext context)
+            : base(info, context)
+        {
+        }
+
+        public OpenMPWithMultipleAppdomainsException()
+            : base()
+        {
+        }
+    }
+}

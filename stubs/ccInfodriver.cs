@@ -109,12 +109,18 @@ namespace cc
             return drivers.FindAll(driver => ((ccInfodriver*)driver)->device == device).ToArray();
         }
 
+        /// <summary>The lines that driver holds until sendBufferedRevertives.</summary>
+        internal static System.Collections.Generic.List<string> buffer(ccInfodriver* driver)
+        {
+            return (System.Collections.Generic.List<string>)System.Runtime.InteropServices.GCHandle.FromIntPtr(driver->buffered).Target;
+        }
+
         /// <summary>Logs line at once, or holds it in the driver's buffer until sendBufferedRevertives.</summary>
         internal static void send(ccInfodriver* driver, string line, bool hold)
         {
             if (hold)
             {
-                ((System.Collections.Generic.List<string>)System.Runtime.InteropServices.GCHandle.FromIntPtr(driver->buffered).Target).Add(line);
+                buffer(driver).Add(line);
             }
             else
             {
@@ -288,10 +294,8 @@ internal static unsafe class Module1
 
     internal static void th(ccInfodriver* driver)
     {
-        System.Collections.Generic.List<string> buffered;
-        buffered = (System.Collections.Generic.List<string>)System.Runtime.InteropServices.GCHandle.FromIntPtr(driver->buffered).Target;
-        cc.host.log.AddRange(buffered);
-        buffered.Clear();
+        cc.host.log.AddRange(cc.host.buffer(driver));
+        cc.host.buffer(driver).Clear();
     }
 
     internal static uint tg(ccInfodriver* driver)

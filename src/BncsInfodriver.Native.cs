@@ -43,7 +43,7 @@ namespace BncsInfodriverLibrary
         private unsafe void ut()
         {
             Module1.deleteInfodriver(bncsInfodriverPointer);
-            Module1.uh(callbacks);
+            Module1.free(callbacks);
             connectedDelegate.Free();
             disconnectedDelegate.Free();
             slotRequestDelegate.Free();

@@ -66,23 +66,23 @@ namespace msclr.interop
         private unsafe sbyte* _ptr;
         private unsafe void Release()
         {
-            Module1.uh((void*)_ptr);
+            Module1.free((void*)_ptr);
         }
 
         private unsafe void ReleaseOnFinalize()
         {
-            Module1.uh((void*)_ptr);
+            Module1.free((void*)_ptr);
         }
 
         /// <summary>
-        /// The explicit path and the finalizer path both end in uh on the same pointer.
+        /// The explicit path and the finalizer path both end in Module1.free on the same pointer.
         /// </summary>
         [System.Runtime.ExceptionServices.HandleProcessCorruptedStateExceptions]
         protected virtual unsafe void Dispose([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool A_0)
         {
             if (A_0)
             {
-                Module1.uh((void*)_ptr);
+                Module1.free((void*)_ptr);
             }
             else
             {
@@ -428,7 +428,7 @@ namespace BncsInfodriverLibrary
 
         public unsafe int version()
         {
-            return Module1.ua(bncsInfodriverPointer);
+            return Module1.version(bncsInfodriverPointer);
         }
 
         [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
@@ -436,33 +436,33 @@ namespace BncsInfodriverLibrary
         {
             // The device number is cast from uint to int, so values above int.MaxValue reach
             // native code as negative numbers. For example, 0x80000000 arrives as -2147483648.
-            return Module1.tz(bncsInfodriverPointer, (int)device, (cc.ipcType)ipc, ipcOptions);
+            return Module1.connect(bncsInfodriverPointer, (int)device, (cc.ipcType)ipc, ipcOptions);
         }
 
         [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
         public unsafe bool connect(uint device, eIpcType ipc)
         {
             // This overload passes 0 for ipcOptions.
-            return Module1.tz(bncsInfodriverPointer, (int)device, (cc.ipcType)(int)ipc, 0);
+            return Module1.connect(bncsInfodriverPointer, (int)device, (cc.ipcType)(int)ipc, 0);
         }
 
         [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
         public unsafe bool connect(uint device)
         {
             // This overload uses evledex IPC with 0 for ipcOptions.
-            return Module1.tz(bncsInfodriverPointer, (int)device, (cc.ipcType)(int)eIpcType.evledex, 0);
+            return Module1.connect(bncsInfodriverPointer, (int)device, (cc.ipcType)(int)eIpcType.evledex, 0);
         }
 
         [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
         public unsafe bool disconnect()
         {
-            return Module1.ty(bncsInfodriverPointer);
+            return Module1.disconnect(bncsInfodriverPointer);
         }
 
         [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
         public unsafe bool isConnected()
         {
-            return Module1.tw(bncsInfodriverPointer);
+            return Module1.isConnected(bncsInfodriverPointer);
         }
 
         [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
@@ -470,64 +470,64 @@ namespace BncsInfodriverLibrary
         {
             // Both start and end are cast to int, so uint values above int.MaxValue wrap to
             // negative numbers.
-            return Module1.ts(bncsInfodriverPointer, (int)start, (int)end);
+            return Module1.sendSlotRange(bncsInfodriverPointer, (int)start, (int)end);
         }
 
         public unsafe void setRedundancyState(eRedundancyState state, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool force)
         {
-            Module1.tp(bncsInfodriverPointer, (cc.redundancyState)(int)state, force);
+            Module1.setRedundancyState(bncsInfodriverPointer, (cc.redundancyState)(int)state, force);
         }
 
         public unsafe void setDriverState(eDriverState state, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool doNow, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool force)
         {
-            Module1.to(bncsInfodriverPointer, (cc.driverState)(int)state, doNow, force);
+            Module1.setDriverState(bncsInfodriverPointer, (cc.driverState)(int)state, doNow, force);
         }
 
         public unsafe eRedundancyState redundancyState()
         {
             // The native value is cast straight to eRedundancyState, so any value outside 0 to 2
             // comes through as an undefined enum member.
-            return (eRedundancyState)(int)Module1.tn(bncsInfodriverPointer);
+            return (eRedundancyState)(int)Module1.redundancyState(bncsInfodriverPointer);
         }
 
         public unsafe int setRedundancyMaster(uint device)
         {
-            return Module1.tl(bncsInfodriverPointer, (int)device);
+            return Module1.setRedundancyMaster(bncsInfodriverPointer, (int)device);
         }
 
         public unsafe void setCloseHostOnExit([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool close)
         {
-            Module1.tk(bncsInfodriverPointer, close);
+            Module1.setCloseHostOnExit(bncsInfodriverPointer, close);
         }
 
         public unsafe void resetCounters()
         {
-            Module1.ti(bncsInfodriverPointer);
+            Module1.resetCounters(bncsInfodriverPointer);
         }
 
         public unsafe void sendBufferedRevertives()
         {
-            Module1.th(bncsInfodriverPointer);
+            Module1.sendBufferedRevertives(bncsInfodriverPointer);
         }
 
         public unsafe uint maxDevices()
         {
-            return Module1.tg(bncsInfodriverPointer);
+            return Module1.maxDevices(bncsInfodriverPointer);
         }
 
         public unsafe uint maxSources()
         {
-            return Module1.tf(bncsInfodriverPointer);
+            return Module1.maxSources(bncsInfodriverPointer);
         }
 
         public unsafe uint maxIndexes()
         {
-            return Module1.te(bncsInfodriverPointer);
+            return Module1.maxIndexes(bncsInfodriverPointer);
         }
 
         public unsafe uint maxDatabases()
         {
-            return Module1.td(bncsInfodriverPointer);
+            return Module1.maxDatabases(bncsInfodriverPointer);
         }
 
         /// <summary>
@@ -563,18 +563,18 @@ namespace std
         {
             *(int*)((nint)_dest + 16) = 0;
             *(int*)((nint)_dest + 20) = 0;
-            Module1.ox(_dest, false, 0u);
-            // The count uint.MaxValue asks ov to copy from offset 0 to the end of the source, not
+            Module1.reset(_dest, false, 0u);
+            // The count uint.MaxValue asks assign to copy from offset 0 to the end of the source, not
             // a fixed number of elements.
-            Module1.ov(_dest, _source, 0u, uint.MaxValue);
+            Module1.assign(_dest, _source, 0u, uint.MaxValue);
         }
 
         [System.Runtime.CompilerServices.SpecialName()]
         public static unsafe void Destruct(NativeVector* _this)
         {
-            // Destruct passes true to ox where CopyConstruct passes false, so the flag selects
+            // Destruct passes true to reset where CopyConstruct passes false, so the flag selects
             // release on teardown versus setup on construction.
-            Module1.ox(_this, true, 0u);
+            Module1.reset(_this, true, 0u);
         }
     }
 }

@@ -158,13 +158,13 @@ internal static unsafe class Module1
 
     internal static void deleteInfodriver(ccInfodriver* driver)
     {
-        ty(driver);
+        disconnect(driver);
         if (driver->closeHostOnExit)
         {
             cc.host.log.Add("host closed");
             foreach (nint other in cc.host.drivers.ToArray())
             {
-                ty((ccInfodriver*)other);
+                disconnect((ccInfodriver*)other);
             }
         }
 
@@ -172,12 +172,12 @@ internal static unsafe class Module1
         System.Runtime.InteropServices.NativeMemory.Free(driver);
     }
 
-    internal static int ua(ccInfodriver* driver)
+    internal static int version(ccInfodriver* driver)
     {
         return cc.host.version;
     }
 
-    internal static bool tz(ccInfodriver* driver, int device, cc.ipcType ipc, int ipcOptions)
+    internal static bool connect(ccInfodriver* driver, int device, cc.ipcType ipc, int ipcOptions)
     {
         if (driver->device != 0 || ipc == cc.ipcType.none || device < 1 || device > cc.host.maxDevices)
         {
@@ -200,7 +200,7 @@ internal static unsafe class Module1
         return true;
     }
 
-    internal static bool ty(ccInfodriver* driver)
+    internal static bool disconnect(ccInfodriver* driver)
     {
         int device;
         if (driver->device == 0)
@@ -216,12 +216,12 @@ internal static unsafe class Module1
         return true;
     }
 
-    internal static bool tw(ccInfodriver* driver)
+    internal static bool isConnected(ccInfodriver* driver)
     {
         return driver->device != 0;
     }
 
-    internal static bool ts(ccInfodriver* driver, int start, int end)
+    internal static bool sendSlotRange(ccInfodriver* driver, int start, int end)
     {
         if (driver->device == 0 || start < 1 || start > end || end > cc.host.maxIndexes)
         {
@@ -233,7 +233,7 @@ internal static unsafe class Module1
         return true;
     }
 
-    internal static void tp(ccInfodriver* driver, cc.redundancyState state, bool force)
+    internal static void setRedundancyState(ccInfodriver* driver, cc.redundancyState state, bool force)
     {
         if (state == driver->redundancy && !force)
         {
@@ -248,13 +248,13 @@ internal static unsafe class Module1
             {
                 if (other != (nint)driver && ((ccInfodriver*)other)->redundancy == cc.redundancyState.tx)
                 {
-                    tp((ccInfodriver*)other, cc.redundancyState.rx, false);
+                    setRedundancyState((ccInfodriver*)other, cc.redundancyState.rx, false);
                 }
             }
         }
     }
 
-    internal static void to(ccInfodriver* driver, cc.driverState state, bool doNow, bool force)
+    internal static void setDriverState(ccInfodriver* driver, cc.driverState state, bool doNow, bool force)
     {
         if (state == driver->driverState && !force)
         {
@@ -265,12 +265,12 @@ internal static unsafe class Module1
         cc.host.send(driver, $"driver state {driver->device} {state}", !doNow);
     }
 
-    internal static cc.redundancyState tn(ccInfodriver* driver)
+    internal static cc.redundancyState redundancyState(ccInfodriver* driver)
     {
         return driver->device == 0 ? cc.redundancyState.unknown : driver->redundancy;
     }
 
-    internal static int tl(ccInfodriver* driver, int device)
+    internal static int setRedundancyMaster(ccInfodriver* driver, int device)
     {
         if (device < 1 || device > cc.host.maxDevices)
         {
@@ -281,45 +281,45 @@ internal static unsafe class Module1
         return 0;
     }
 
-    internal static void tk(ccInfodriver* driver, bool close)
+    internal static void setCloseHostOnExit(ccInfodriver* driver, bool close)
     {
         driver->closeHostOnExit = close;
     }
 
-    internal static void ti(ccInfodriver* driver)
+    internal static void resetCounters(ccInfodriver* driver)
     {
         driver->requests = 0;
         driver->revertives = 0;
     }
 
-    internal static void th(ccInfodriver* driver)
+    internal static void sendBufferedRevertives(ccInfodriver* driver)
     {
         cc.host.log.AddRange(cc.host.buffer(driver));
         cc.host.buffer(driver).Clear();
     }
 
-    internal static uint tg(ccInfodriver* driver)
+    internal static uint maxDevices(ccInfodriver* driver)
     {
         return cc.host.maxDevices;
     }
 
-    internal static uint tf(ccInfodriver* driver)
+    internal static uint maxSources(ccInfodriver* driver)
     {
         return cc.host.maxSources;
     }
 
-    internal static uint te(ccInfodriver* driver)
+    internal static uint maxIndexes(ccInfodriver* driver)
     {
         return cc.host.maxIndexes;
     }
 
-    internal static uint td(ccInfodriver* driver)
+    internal static uint maxDatabases(ccInfodriver* driver)
     {
         return cc.host.maxDatabases;
     }
 
     /// <summary>Frees a native block.</summary>
-    internal static void uh(void* block)
+    internal static void free(void* block)
     {
         System.Runtime.InteropServices.NativeMemory.Free(block);
     }
@@ -329,7 +329,7 @@ internal static unsafe class Module1
     /// heap once they outgrow that, then the size at 16 and the capacity at 20. When release, frees
     /// a heap buffer; then makes the string empty.
     /// </summary>
-    internal static void ox(std.NativeVector* text, bool release, uint unused)
+    internal static void reset(std.NativeVector* text, bool release, uint unused)
     {
         if (release && *(int*)((nint)text + 20) > 15)
         {
@@ -342,7 +342,7 @@ internal static unsafe class Module1
     }
 
     /// <summary>Assigns count characters of source from pos to destination; uint.MaxValue copies to the end.</summary>
-    internal static void ov(std.NativeVector* destination, std.NativeVector* source, uint pos, uint count)
+    internal static void assign(std.NativeVector* destination, std.NativeVector* source, uint pos, uint count)
     {
         int length;
         byte* from;
@@ -350,7 +350,7 @@ internal static unsafe class Module1
         length = (int)System.Math.Min(count, (uint)*(int*)((nint)source + 16) - pos);
         if (length > *(int*)((nint)destination + 20))
         {
-            ox(destination, true, 0u);
+            reset(destination, true, 0u);
             *(void**)destination = System.Runtime.InteropServices.NativeMemory.Alloc((nuint)length + 1);
             *(int*)((nint)destination + 20) = length;
         }

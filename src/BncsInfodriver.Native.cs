@@ -17,7 +17,7 @@ namespace BncsInfodriverLibrary
     {
         /// <summary>
         /// Each callback is a delegate on its Received method, kept alive by its GCHandle field
-        /// until ut, and handed to the native driver as a function pointer in the callback table.
+        /// until destroy, and handed to the native driver as a function pointer in the callback table.
         /// </summary>
         public unsafe BncsInfodriver()
         {
@@ -40,7 +40,7 @@ namespace BncsInfodriverLibrary
         /// Deleting the native driver disconnects it, with its callbacks still live; only then are
         /// the callback table and the delegates' handles freed.
         /// </summary>
-        private unsafe void ut()
+        private unsafe void destroy()
         {
             Module1.deleteInfodriver(bncsInfodriverPointer);
             Module1.free(callbacks);

@@ -43,9 +43,9 @@ namespace msclr.interop
             }
         }
 
-        protected virtual void Dispose([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool A_0)
+        protected virtual void Dispose([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool disposing)
         {
-            if (A_0)
+            if (disposing)
             {
                 CleanUp();
             }
@@ -78,9 +78,9 @@ namespace msclr.interop
         /// The explicit path and the finalizer path both end in Module1.free on the same pointer.
         /// </summary>
         [System.Runtime.ExceptionServices.HandleProcessCorruptedStateExceptions]
-        protected virtual unsafe void Dispose([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool A_0)
+        protected virtual unsafe void Dispose([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool disposing)
         {
-            if (A_0)
+            if (disposing)
             {
                 Module1.free((void*)_ptr);
             }
@@ -130,9 +130,9 @@ namespace msclr.interop
         }
 
         [System.Runtime.ExceptionServices.HandleProcessCorruptedStateExceptions]
-        protected virtual void Dispose([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool A_0)
+        protected virtual void Dispose([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool disposing)
         {
-            if (A_0)
+            if (disposing)
             {
                 FreeString();
             }
@@ -265,7 +265,7 @@ namespace BncsInfodriverLibrary
             }
         }
 
-        private void ClientMessageReceived(uint device, uint slot, nint message, nint handle, nint reference)
+        private void ClientMessageReceived(uint ws, uint device, nint message, nint handle, nint reference)
         {
             ClientMessageDelegate handler;
             string handleText;
@@ -278,7 +278,7 @@ namespace BncsInfodriverLibrary
             handler = clientMessageHandlers;
             if (handler != null)
             {
-                handler(device, slot, messageText, handleText, referenceText);
+                handler(ws, device, messageText, handleText, referenceText);
             }
         }
 
@@ -312,13 +312,13 @@ namespace BncsInfodriverLibrary
         }
 
         [System.Runtime.CompilerServices.SpecialName]
-        protected void raise_ConnectedEvent(uint value0)
+        protected void raise_ConnectedEvent(uint device)
         {
             ConnectedDelegate handler;
             handler = connectedHandlers;
             if (handler != null)
             {
-                handler(value0);
+                handler(device);
             }
         }
 
@@ -338,13 +338,13 @@ namespace BncsInfodriverLibrary
         }
 
         [System.Runtime.CompilerServices.SpecialName]
-        protected void raise_DisconnectedEvent(uint value0)
+        protected void raise_DisconnectedEvent(uint device)
         {
             DisconnectedDelegate handler;
             handler = disconnectedHandlers;
             if (handler != null)
             {
-                handler(value0);
+                handler(device);
             }
         }
 
@@ -364,13 +364,13 @@ namespace BncsInfodriverLibrary
         }
 
         [System.Runtime.CompilerServices.SpecialName]
-        protected void raise_SlotRequestEvent(uint value0, uint value1, string value2)
+        protected void raise_SlotRequestEvent(uint device, uint index, string value)
         {
             SlotRequestDelegate handler;
             handler = slotRequestHandlers;
             if (handler != null)
             {
-                handler(value0, value1, value2);
+                handler(device, index, value);
             }
         }
 
@@ -390,13 +390,13 @@ namespace BncsInfodriverLibrary
         }
 
         [System.Runtime.CompilerServices.SpecialName]
-        protected void raise_ClientMessageEvent(uint value0, uint value1, string value2, string value3, string value4)
+        protected void raise_ClientMessageEvent(uint ws, uint device, string message, string handle, string reference)
         {
             ClientMessageDelegate handler;
             handler = clientMessageHandlers;
             if (handler != null)
             {
-                handler(value0, value1, value2, value3, value4);
+                handler(ws, device, message, handle, reference);
             }
         }
 
@@ -416,13 +416,13 @@ namespace BncsInfodriverLibrary
         }
 
         [System.Runtime.CompilerServices.SpecialName]
-        protected void raise_RedundancyStateEvent(uint value0, eRedundancyState value1)
+        protected void raise_RedundancyStateEvent(uint device, eRedundancyState state)
         {
             RedundancyStateDelegate handler;
             handler = redundancyStateHandlers;
             if (handler != null)
             {
-                handler(value0, value1);
+                handler(device, state);
             }
         }
 
@@ -531,14 +531,14 @@ namespace BncsInfodriverLibrary
         }
 
         /// <summary>
-        /// Native teardown through ut runs only on an explicit Dispose. Because no finalizer is
-        /// shown, an instance that is never disposed does not run ut from here.
+        /// Native teardown through destroy runs only on an explicit Dispose. Because there is no
+        /// finalizer, an instance that is never disposed does not run destroy from here.
         /// </summary>
-        protected virtual void Dispose([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool A_0)
+        protected virtual void Dispose([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool disposing)
         {
-            if (A_0)
+            if (disposing)
             {
-                ut();
+                destroy();
             }
 
             return;

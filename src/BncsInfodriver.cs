@@ -66,12 +66,12 @@ namespace msclr.interop
         private unsafe sbyte* _ptr;
         private unsafe void Release()
         {
-            Module1.free((void*)_ptr);
+            Module1.free(_ptr);
         }
 
         private unsafe void ReleaseOnFinalize()
         {
-            Module1.free((void*)_ptr);
+            Module1.free(_ptr);
         }
 
         /// <summary>
@@ -82,7 +82,7 @@ namespace msclr.interop
         {
             if (disposing)
             {
-                Module1.free((void*)_ptr);
+                Module1.free(_ptr);
             }
             else
             {
@@ -105,12 +105,10 @@ namespace msclr.interop
         private nint ip;
         public unsafe UnicodeStringPointer(char** _to_object, string _from_object)
         {
-            nint pointer;
             // This allocates a null-terminated UTF-16 copy on the unmanaged heap and writes its
             // address into the caller's slot. The memory belongs to this object until it is
             // disposed. A null string gives a zero pointer.
-            pointer = System.Runtime.InteropServices.Marshal.StringToHGlobalUni(_from_object);
-            ip = pointer;
+            ip = System.Runtime.InteropServices.Marshal.StringToHGlobalUni(_from_object);
             *_to_object = (char*)ip;
         }
 
@@ -160,8 +158,8 @@ namespace BncsInfodriverLibrary
         /// Numbering starts at 1. The cast into cc.driverState in setDriverState depends on these
         /// values matching.
         /// </summary>
-        ok = (int)1,
-        fail = (int)2,
+        ok = 1,
+        fail = 2,
     }
 
     public enum eIpcType
@@ -170,9 +168,9 @@ namespace BncsInfodriverLibrary
         /// <summary>
         /// connect(uint) defaults to evledex, not none.
         /// </summary>
-        none = (int)0,
-        wm = (int)1,
-        evledex = (int)2,
+        none = 0,
+        wm = 1,
+        evledex = 2,
     }
 
     public enum eRedundancyMode
@@ -181,16 +179,16 @@ namespace BncsInfodriverLibrary
         /// <summary>
         /// These values start at 1.
         /// </summary>
-        singleControllerCapable = (int)1,
-        multipleControllerCapable = (int)2,
+        singleControllerCapable = 1,
+        multipleControllerCapable = 2,
     }
 
     public enum eRedundancyState
         : int
     {
-        unknown = (int)0,
-        rx = (int)1,
-        tx = (int)2,
+        unknown = 0,
+        rx = 1,
+        tx = 2,
     }
 
     public partial class BncsInfodriver
@@ -301,13 +299,13 @@ namespace BncsInfodriverLibrary
             {
                 // The add and remove accessors are Synchronized, so they lock on this instance.
                 // Raising reads the field without that lock, taking a snapshot.
-                connectedHandlers = (ConnectedDelegate)(object)System.Delegate.Combine((System.Delegate)connectedHandlers, (System.Delegate)value);
+                connectedHandlers = (ConnectedDelegate)System.Delegate.Combine(connectedHandlers, value);
             }
 
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
             remove
             {
-                connectedHandlers = (ConnectedDelegate)(object)System.Delegate.Remove((System.Delegate)connectedHandlers, (System.Delegate)value);
+                connectedHandlers = (ConnectedDelegate)System.Delegate.Remove(connectedHandlers, value);
             }
         }
 
@@ -327,13 +325,13 @@ namespace BncsInfodriverLibrary
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
             add
             {
-                disconnectedHandlers = (DisconnectedDelegate)(object)System.Delegate.Combine((System.Delegate)disconnectedHandlers, (System.Delegate)value);
+                disconnectedHandlers = (DisconnectedDelegate)System.Delegate.Combine(disconnectedHandlers, value);
             }
 
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
             remove
             {
-                disconnectedHandlers = (DisconnectedDelegate)(object)System.Delegate.Remove((System.Delegate)disconnectedHandlers, (System.Delegate)value);
+                disconnectedHandlers = (DisconnectedDelegate)System.Delegate.Remove(disconnectedHandlers, value);
             }
         }
 
@@ -353,13 +351,13 @@ namespace BncsInfodriverLibrary
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
             add
             {
-                slotRequestHandlers = (SlotRequestDelegate)(object)System.Delegate.Combine((System.Delegate)slotRequestHandlers, (System.Delegate)value);
+                slotRequestHandlers = (SlotRequestDelegate)System.Delegate.Combine(slotRequestHandlers, value);
             }
 
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
             remove
             {
-                slotRequestHandlers = (SlotRequestDelegate)(object)System.Delegate.Remove((System.Delegate)slotRequestHandlers, (System.Delegate)value);
+                slotRequestHandlers = (SlotRequestDelegate)System.Delegate.Remove(slotRequestHandlers, value);
             }
         }
 
@@ -379,13 +377,13 @@ namespace BncsInfodriverLibrary
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
             add
             {
-                clientMessageHandlers = (ClientMessageDelegate)(object)System.Delegate.Combine((System.Delegate)clientMessageHandlers, (System.Delegate)value);
+                clientMessageHandlers = (ClientMessageDelegate)System.Delegate.Combine(clientMessageHandlers, value);
             }
 
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
             remove
             {
-                clientMessageHandlers = (ClientMessageDelegate)(object)System.Delegate.Remove((System.Delegate)clientMessageHandlers, (System.Delegate)value);
+                clientMessageHandlers = (ClientMessageDelegate)System.Delegate.Remove(clientMessageHandlers, value);
             }
         }
 
@@ -405,13 +403,13 @@ namespace BncsInfodriverLibrary
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
             add
             {
-                redundancyStateHandlers = (RedundancyStateDelegate)(object)System.Delegate.Combine((System.Delegate)redundancyStateHandlers, (System.Delegate)value);
+                redundancyStateHandlers = (RedundancyStateDelegate)System.Delegate.Combine(redundancyStateHandlers, value);
             }
 
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
             remove
             {
-                redundancyStateHandlers = (RedundancyStateDelegate)(object)System.Delegate.Remove((System.Delegate)redundancyStateHandlers, (System.Delegate)value);
+                redundancyStateHandlers = (RedundancyStateDelegate)System.Delegate.Remove(redundancyStateHandlers, value);
             }
         }
 
@@ -443,14 +441,14 @@ namespace BncsInfodriverLibrary
         public unsafe bool connect(uint device, eIpcType ipc)
         {
             // This overload passes 0 for ipcOptions.
-            return Module1.connect(bncsInfodriverPointer, (int)device, (cc.ipcType)(int)ipc, 0);
+            return Module1.connect(bncsInfodriverPointer, (int)device, (cc.ipcType)ipc, 0);
         }
 
         [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
         public unsafe bool connect(uint device)
         {
             // This overload uses evledex IPC with 0 for ipcOptions.
-            return Module1.connect(bncsInfodriverPointer, (int)device, (cc.ipcType)(int)eIpcType.evledex, 0);
+            return Module1.connect(bncsInfodriverPointer, (int)device, (cc.ipcType)eIpcType.evledex, 0);
         }
 
         [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
@@ -475,19 +473,19 @@ namespace BncsInfodriverLibrary
 
         public unsafe void setRedundancyState(eRedundancyState state, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool force)
         {
-            Module1.setRedundancyState(bncsInfodriverPointer, (cc.redundancyState)(int)state, force);
+            Module1.setRedundancyState(bncsInfodriverPointer, (cc.redundancyState)state, force);
         }
 
         public unsafe void setDriverState(eDriverState state, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool doNow, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool force)
         {
-            Module1.setDriverState(bncsInfodriverPointer, (cc.driverState)(int)state, doNow, force);
+            Module1.setDriverState(bncsInfodriverPointer, (cc.driverState)state, doNow, force);
         }
 
         public unsafe eRedundancyState redundancyState()
         {
             // The native value is cast straight to eRedundancyState, so any value outside 0 to 2
             // comes through as an undefined enum member.
-            return (eRedundancyState)(int)Module1.redundancyState(bncsInfodriverPointer);
+            return (eRedundancyState)Module1.redundancyState(bncsInfodriverPointer);
         }
 
         public unsafe int setRedundancyMaster(uint device)

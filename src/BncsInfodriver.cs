@@ -576,7 +576,7 @@ namespace std
         }
     }
 }
-namespace b
+namespace CrtImplementationDetails
 {
     internal class ModuleUninitializer
         : System.Collections.Stack
